@@ -512,7 +512,7 @@ internal sealed class JetFlight : MonoBehaviour
     {
         var sample = Perf.Now;
         UpdateTimed();
-        Perf.Add(Perf.Update, sample);
+        Perf.Add(Perf.Jet, sample);
     }
 
     private void UpdateTimed()
@@ -1494,7 +1494,7 @@ internal sealed class JetFlight : MonoBehaviour
             text.Append($"\n    near {Path(mesh.transform)} layer {LayerMask.LayerToName(mesh.gameObject.layer)} size {box.size.magnitude:0.0}{((cam.cullingMask & (1 << mesh.gameObject.layer)) != 0 ? " SEEN" : " culled")}");
         }
 
-        foreach (var screen in FindObjectsOfType<Canvas>())
+        foreach (var screen in FindObjectsOfType<UnityEngine.Canvas>())
         {
             if (!screen.isActiveAndEnabled || !screen.isRootCanvas)
             {
@@ -2797,7 +2797,7 @@ internal sealed class JetFlight : MonoBehaviour
         }
         var sample = Perf.Now;
         instruments.Draw(state);
-        Perf.Add(Perf.InstrumentDraw, sample);
+        Perf.Add(Perf.Screens, sample);
         // Sideways stick mixes turn rate and roll against each other; both are clamped to -1..1.
         var stick = new Vector2(
             Mathf.Clamp(turnRate.x / TurnRateLimit * 1.5f - rollRate / RollRate, -1f, 1f),
@@ -2810,7 +2810,7 @@ internal sealed class JetFlight : MonoBehaviour
     {
         var sample = Perf.Now;
         OnGUITimed();
-        Perf.Add(Perf.GUI, sample);
+        Perf.Add(Perf.JetGui, sample);
     }
 
     private void OnGUITimed()
