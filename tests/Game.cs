@@ -4,8 +4,11 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Linq;
 using BepInEx.Bootstrap;
+using GameNetcodeStuff;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -41,6 +44,45 @@ namespace JetCheatMod.Tests
         {
             int from = Log.Length;
             return Engine.RunUntil(() => Log.IndexOf(text, from, StringComparison.Ordinal) >= 0, seconds);
+        }
+
+        internal static PlayerControllerB Player
+        {
+            get { return GameNetworkManager.Instance.localPlayerController; }
+        }
+
+        /// <summary>Keys down for one frame, then up for one.</summary>
+        internal static void Press(params Key[] keys)
+        {
+            foreach (Key key in keys) Keyboard.current.Set(key, true);
+            Engine.Frame();
+            foreach (Key key in keys) Keyboard.current.Set(key, false);
+            Engine.Frame();
+        }
+
+        /// <summary>Opens the keypad with the configured keys (J+K here) and types the digits.</summary>
+        internal static void Code(string digits)
+        {
+            if (!CheatMenu.IsOpen) Press(Key.J, Key.K);
+            foreach (char digit in digits) Press(digit == '0' ? Key.Digit0 : Key.Digit1 + (digit - '1'));
+        }
+
+        /// <summary>Whether the last frame's GUI drew a label or button holding the text.</summary>
+        internal static bool Shows(string text)
+        {
+            return GUI.Drawn.Any(drawn => drawn.text.Contains(text));
+        }
+
+        /// <summary>Back to a player on foot on the landed moon, no jet, no box, no keys held.</summary>
+        internal static void Reset()
+        {
+            foreach (Key key in Enum.GetValues<Key>()) if (key != Key.None) Keyboard.current.Set(key, false);
+            Mouse.current.SetButton(0, false);
+            Mouse.current.SetButton(1, false);
+            JetFlight.Instance.TestReset();
+            if (CheatMenu.IsOpen) Press(Key.J, Key.K);
+            if (Player.isPlayerDead) Player.Revive();
+            Engine.Frames(2);
         }
 
         private sealed class Tee : TextWriter

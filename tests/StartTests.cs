@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using GameNetcodeStuff;
 using HarmonyLib;
+using UnityEngine;
 using Xunit;
 
 namespace JetCheatMod.Tests
@@ -48,6 +49,26 @@ namespace JetCheatMod.Tests
                 Assert.Contains(info.Prefixes, p => p.owner == "JetCheat");
             }
             Assert.DoesNotContain("was not found; skipped", Game.Log);
+        }
+
+        [Fact]
+        public void MoonStateAndSolidLayersComeFromTheGame()
+        {
+            Assert.True(Game.Landed);
+            var levels = StartOfRound.Instance.levels;
+            var listed = Object.FindObjectOfType<Terminal>().moonsCatalogueList;
+            foreach (var level in levels)
+            {
+                MoonCompat.State(level, out bool hidden, out bool locked);
+                Assert.Equal(level.lockedForDemo, locked);
+                Assert.Equal(level.lockedForDemo, MoonCompat.Locked(level));
+                Assert.Equal(!listed.Contains(level), hidden);
+            }
+            Assert.Contains(levels, level => level.lockedForDemo);
+            Assert.Contains(levels, level => !listed.Contains(level));
+            int mask = MoonCompat.SolidMask();
+            Assert.NotEqual(0, mask & LayerMask.GetMask("Default", "Terrain"));
+            Assert.Equal(0, mask & LayerMask.GetMask("Player", "Enemies"));
         }
     }
 }
