@@ -1,6 +1,7 @@
 // Stand-in for Unity's immediate-mode GUI (GUI, GUIUtility), written because the engine cannot be had here.
 // Nothing is rasterised: Label and Button texts of the Repaint pass are kept as (screen rect, text) in Drawn,
-// Button answers clicks queued with QueueClick, and GUI.matrix and scroll views place everything as Unity would.
+// Button answers clicks queued with QueueClick, and GUI.matrix and scroll views place everything as Unity would; a
+// scroll view's scrollbar pages on a click in its track.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -15,6 +16,7 @@ public static class GUI
     private static GUISkin defaultSkin;
     // Where the pointer was last seen, in screen pixels (y down); nowhere until the first click.
     private static Vector2 pointer = new Vector2(-1f, -1f);
+    private const float ScrollbarWidth = 15f;
 
     public static Color color { get; set; } = Color.white;
     public static int depth { get; set; }
@@ -119,8 +121,24 @@ public static class GUI
         // Nothing is rendered; a texture leaves no trace beyond the call.
     }
 
+    // Content taller than the view gets a vertical scrollbar on the view's right edge; a click in its track moves
+    // the view one page towards the click.
     public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
     {
+        Event e = Event.current;
+        float overflow = viewRect.height - position.height;
+        if (overflow > 0f && e != null && e.type == EventType.MouseDown)
+        {
+            Vector2 p = e.mousePosition;
+            float thumb = position.height * position.height / viewRect.height;
+            float thumbY = position.y + Mathf.Clamp01(scrollPosition.y / overflow) * (position.height - thumb);
+            if (p.x >= position.xMax - ScrollbarWidth && p.x < position.xMax && p.y >= position.y && p.y < position.yMax && InClip(p))
+            {
+                float page = p.y < thumbY ? -position.height : p.y >= thumbY + thumb ? position.height : 0f;
+                scrollPosition.y = Mathf.Clamp(scrollPosition.y + page, 0f, overflow);
+                e.Use();
+            }
+        }
         Vector2 parent = Offset;
         Rect area = new Rect(position.x + parent.x, position.y + parent.y, position.width, position.height);
         if (clips.Count > 0)
