@@ -1,7 +1,7 @@
 // Stand-in for the game's scenes and assets (the game cannot be had here): builds the ship scene (the ship at the
 // origin with its floor, spawn points, four player bodies and the round's services), a moon scene per landing (flat
 // ground at y 0, trees on layer 25, a rock, the main entrance, an enemy or two) and, once, the assets (the levels,
-// enemy and item prefabs, a turret) that live outside any scene.
+// enemy and item prefabs, a turret, the terminal's font) that live outside any scene.
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -190,6 +190,9 @@ internal static class World
         GameObject turret = new GameObject("TurretContainer");
         turret.AddComponent<Turret>().firingSFX = Clip("TurretFire", 0.5f, 180f);
         turret.MarkAsAsset();
+
+        Font font = new Font { name = "3270-Regular", material = new Material(Shader.Find("GUI/Text Shader")) };
+        font.material.SetTexture("_MainTex", new Texture2D(256, 256));
     }
 
     // An enemy prefab: the body to see, and a trigger collider on layer Enemies to hit.
