@@ -31,7 +31,11 @@ namespace JetCheatMod.Tests
             GameBoot.Boot(Folder);
             Chainloader.LoadPlugin(Path.Combine(AppContext.BaseDirectory, "JetCheat.dll"));
             Landed = GameBoot.HostAndLand(300f);
+            Home = Player.transform.position;
         }
+
+        /// <summary>Where the local player stood after landing.</summary>
+        internal static readonly Vector3 Home;
 
         /// <summary>What the console got since the boot.</summary>
         internal static string Log
@@ -82,6 +86,8 @@ namespace JetCheatMod.Tests
             JetFlight.Instance.TestReset();
             if (CheatMenu.IsOpen) Press(Key.J, Key.K);
             if (Player.isPlayerDead) Player.Revive();
+            Player.TeleportPlayer(Home, false, 0f, false, true);
+            Engine.RunUntil(() => Player.thisController.isGrounded, 3f);
             Engine.Frames(2);
         }
 
