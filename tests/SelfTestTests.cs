@@ -24,6 +24,7 @@ namespace JetCheatMod.Tests
         public void Code999FliesTheWholeScriptAndWritesTheReport()
         {
             Game.Reset();
+            Vector3 home = Game.Player.transform.position;
             int from = Game.Log.Length;
             Game.Code("999");
             Assert.True(SelfTest.Running);
@@ -39,6 +40,8 @@ namespace JetCheatMod.Tests
             Game.Press(Key.J, Key.K);
 
             Assert.True(Engine.RunUntil(() => !SelfTest.Running, 400f));
+            // The script ends with the player wherever the eject put them; the other tests start by the ship.
+            Game.Player.TeleportPlayer(home);
             string report = File.ReadAllText(Path.Combine(Plugin.Folder, "selftest", "report.txt"));
             string[] notes = Game.Log.Substring(from).Split('\n').Where(l => l.StartsWith(NoteLine))
                 .Select(l => l.Substring(NoteLine.Length).TrimEnd('\r')).ToArray();
