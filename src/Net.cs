@@ -99,7 +99,7 @@ namespace JetCheatMod
             {
                 return;
             }
-            sendTimer = SendInterval;
+            sendTimer += SendInterval;
 
             JetFlight flight = JetFlight.Instance;
             bool flying = flight != null && JetFlight.Flying && flight.JetTransform != null;
