@@ -2,9 +2,11 @@
 // current moon, its four player slots, and the three ship moves, each on a coroutine in scaled time:
 // StartGameServerRpc (3 s of descent, then the moon scene and shipHasLanded), EndGameServerRpc (2 s of shipIsLeaving,
 // then the moon unloads and the ship is in orbit) and ChangeLevelServerRpc (3 s of travel in orbit, then the new
-// moon and credits). Players join their slots as clients connect.
+// moon and credits). As the game's ClientRpcs do, the host tells each move it makes to its clients, which make
+// the same moves in order, each once the one before is over. Players join their slots as clients connect.
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -14,6 +16,8 @@ public class StartOfRound : NetworkBehaviour
 {
     public static StartOfRound Instance;
     internal const float DescentSeconds = 3f, LeaveSeconds = 2f, TravelSeconds = 3f;
+    private const string ShipMoves = "StartOfRound.ShipMove";
+    private const byte LandMove = 1, LeaveMove = 2, TravelMove = 3;
 
     public AllItemsList allItemsList;
     public PlayerControllerB[] allPlayerScripts;
@@ -29,6 +33,8 @@ public class StartOfRound : NetworkBehaviour
     internal Scene shipScene;
     private Scene moonScene;
     private NetworkManager network;
+    // A client's moves heard from the host and not made yet.
+    private readonly Queue<byte[]> moves = new Queue<byte[]>();
 
     private void Awake()
     {
@@ -44,6 +50,7 @@ public class StartOfRound : NetworkBehaviour
         inShipPhase = false;
         newGameIsLoading = true;
         StartCoroutine(Land());
+        Tell(LandMove, 0, 0);
     }
 
     private IEnumerator Land()
@@ -71,6 +78,7 @@ public class StartOfRound : NetworkBehaviour
         }
         shipIsLeaving = true;
         StartCoroutine(Leave());
+        Tell(LeaveMove, 0, 0);
     }
 
     private IEnumerator Leave()
@@ -104,6 +112,7 @@ public class StartOfRound : NetworkBehaviour
         }
         travellingToNewLevel = true;
         StartCoroutine(Travel(levelID, newGroupCreditsAmount));
+        Tell(TravelMove, levelID, newGroupCreditsAmount);
     }
 
     private IEnumerator Travel(int levelID, int credits)
@@ -116,6 +125,53 @@ public class StartOfRound : NetworkBehaviour
             terminal.groupCredits = credits;
         }
         travellingToNewLevel = false;
+    }
+
+    // The host's move, to every client.
+    private void Tell(byte move, int levelID, int credits)
+    {
+        if (network == null || !network.IsServer)
+        {
+            return;
+        }
+        MemoryStream stream = new MemoryStream();
+        BinaryWriter writer = new BinaryWriter(stream);
+        writer.Write(move);
+        writer.Write(levelID);
+        writer.Write(credits);
+        foreach (ulong id in network.ConnectedClientsIds)
+        {
+            if (id != network.LocalClientId)
+            {
+                network.Send(ShipMoves, id, stream.ToArray());
+            }
+        }
+    }
+
+    private void OnShipMove(ulong sender, FastBufferReader reader)
+    {
+        byte[] move = null;
+        reader.ReadBytesSafe(ref move, reader.Length);
+        moves.Enqueue(move);
+    }
+
+    private void MakeMove(byte[] move)
+    {
+        BinaryReader reader = new BinaryReader(new MemoryStream(move));
+        byte kind = reader.ReadByte();
+        int levelID = reader.ReadInt32(), credits = reader.ReadInt32();
+        if (kind == LandMove)
+        {
+            StartGameServerRpc();
+        }
+        else if (kind == LeaveMove)
+        {
+            EndGameServerRpc(0);
+        }
+        else if (kind == TravelMove)
+        {
+            ChangeLevelServerRpc(levelID, credits);
+        }
     }
 
     // A slot's place: its spawn point in the ship, or the ground in front of the landed ship.
@@ -146,6 +202,10 @@ public class StartOfRound : NetworkBehaviour
         if (network == null || !network.IsListening)
         {
             return;
+        }
+        if (moves.Count > 0 && !shipIsLeaving && !travellingToNewLevel && !newGameIsLoading)
+        {
+            MakeMove(moves.Dequeue());
         }
         IReadOnlyList<ulong> ids = network.ConnectedClientsIds;
         foreach (ulong id in ids)
@@ -197,6 +257,10 @@ public class StartOfRound : NetworkBehaviour
             Control(0, 0ul);
         }
         int slot = Control(SlotFor(id), id);
+        if (local && !network.IsServer)
+        {
+            network.CustomMessagingManager.RegisterNamedMessageHandler(ShipMoves, OnShipMove);
+        }
         if (local && slot >= 0)
         {
             PlayerControllerB player = allPlayerScripts[slot];
