@@ -233,9 +233,9 @@ namespace JetCheatMod
             remote.Health -= remote.HitsToDown > 0 ? 1f / remote.HitsToDown : damage;
             remote.LastSeen = Time.unscaledTime;   // a live event; keeps it from timing out
 
-            // Example: HitsToDown 4 takes 0.25 per hit, so the fourth hit leaves exactly 0 and
-            // downs the bot.
-            if (remote.Health <= 0f)
+            // Example: HitsToDown 4 takes 0.25 per hit, so the fourth hit leaves 0 and downs the
+            // bot. Float sums drift (150 shares of 1/150 leave a crumb), so under 1e-4 counts as 0.
+            if (remote.Health <= 1e-4f)
             {
                 // The position is read before Remove destroys the model.
                 Effects.Instance.BigExplosion(remote.Model.Root.transform.position, false);
