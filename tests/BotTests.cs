@@ -196,7 +196,7 @@ namespace JetCheatMod.Tests
         {
             Run(() =>
             {
-                Plugin.JetHitsToShootDown.Value = 10;
+                Plugin.JetHitsToShootDown.Value = 40;
                 JetFlight jet = Fly(new Vector3(0f, 150f, 0f));
                 var jets = RemoteJets.Instance;
                 jets.SpawnDummy(new Vector3(0f, 200f, 300f), Quaternion.identity, new Vector3(0f, 0f, 40f));
@@ -219,9 +219,10 @@ namespace JetCheatMod.Tests
                         health.Add(jets.DummyHealth);
                     return jets.DummyHealth < 0f ? null : dummy;
                 }, 20f));
-                Assert.Equal(10, Dogfight.Instance.HitsLanded - hits);
-                Assert.Equal(10, health.Count);
-                Assert.Equal(0.1f, health[^1], 3);
+                // Each hit takes 1/40 of its health, and the 40th downs it.
+                Assert.Equal(40, Dogfight.Instance.HitsLanded - hits);
+                Assert.Equal(40, health.Count);
+                Assert.Equal(0.025f, health[^1], 3);
                 Assert.Contains("Dummy jet shot down.", Game.Log);
                 Assert.Equal("YOU SHOT DOWN TARGET", Dogfight.Instance.LastFeed);
             });
