@@ -85,7 +85,7 @@ namespace JetCheatMod.Tests
             Mouse.current.SetButton(1, false);
             JetFlight.Instance.TestReset();
             if (CheatMenu.IsOpen) Press(Key.J, Key.K);
-            if (Player.isPlayerDead) Player.Revive();
+            Player.Revive();
             Player.TeleportPlayer(Home, false, 0f, false, true);
             Engine.RunUntil(() => Player.thisController.isGrounded, 3f);
             Engine.Frames(2);
