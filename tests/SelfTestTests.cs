@@ -48,7 +48,7 @@ namespace JetCheatMod.Tests
             Assert.All(notes, note => Assert.Contains(note, report));
             foreach (string step in new[] { "03b_takeoff_swoop:", "Throttle lever:", "14_space_horizon_cockpit:",
                 "Target shot down", "19_moon_0_", "Jump skipped: only tested on the auto-test's own save.",
-                "29_parked_from_outside:", "30_boarded_takeoff:", "20_crash_explosion:", "35_shot_down:", "Bot down",
+                "29_parked_from_outside:", "30_boarded_takeoff:", "20_crash_explosion:", "35_shot_down:", "40_bot_down:",
                 "Squad fight", "Eject: down from 220 m" })
             {
                 Assert.Contains(step, report);
