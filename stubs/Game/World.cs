@@ -1,7 +1,7 @@
 // Stand-in for the game's scenes and assets (the game cannot be had here): builds the ship scene (the ship at the
 // origin with its floor, spawn points, four player bodies and the round's services), a moon scene per landing (flat
 // ground at y 0, trees on layer 25, a rock, the main entrance, an enemy or two) and, once, the assets (the levels,
-// enemy and item prefabs, a turret, the terminal's font) that live outside any scene.
+// enemy and item prefabs, a turret, the terminal's font, the explosion) that live outside any scene.
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -14,6 +14,7 @@ internal static class World
     private const int LockedMoon = 3, HiddenMoon = 4;
     private static SelectableLevel[] levels;
     private static AllItemsList items;
+    private static GameObject explosion;
 
     internal static void LoadShip()
     {
@@ -34,6 +35,7 @@ internal static class World
         round.elevatorTransform = ship;
         round.playersContainer = new GameObject("PlayersContainer").transform;
         round.playersMask = LayerMask.GetMask("Player");
+        round.explosionPrefab = explosion;
         round.playerHitGroundHard = Clip("FallDamage", 0.3f, 90f);
         round.playerHitGroundSoft = Clip("LandOnGround", 0.15f, 140f);
         QuickMenuManager quickMenu = new GameObject("QuickMenuManager").AddComponent<QuickMenuManager>();
@@ -186,6 +188,12 @@ internal static class World
         item.spawnPrefab = walkie;
         items = ScriptableObject.CreateInstance<AllItemsList>();
         items.itemsList.Add(item);
+
+        // The round's explosion: a burst of particles and a bang, playing when it is made.
+        explosion = new GameObject("Explosion");
+        explosion.AddComponent<ParticleSystem>();
+        explosion.AddComponent<AudioSource>().clip = Clip("Blast", 1f, 55f);
+        explosion.MarkAsAsset();
 
         GameObject turret = new GameObject("TurretContainer");
         turret.AddComponent<Turret>().firingSFX = Clip("TurretFire", 0.5f, 180f);
