@@ -306,8 +306,7 @@ namespace JetCheatMod.Tests
         public void BlastsObeyTheSettingsForPlayersEnemiesAndTrees()
         {
             TakeOff();
-            // A player on foot in a free slot; no frame runs until the blasts are over, so the
-            // game does not take the slot back.
+            // A player on foot in a free slot, hit before a frame lets the game take it back.
             PlayerControllerB other = StartOfRound.Instance.allPlayerScripts
                 .First(p => !p.isPlayerControlled && !RemoteJets.Instance.IsPiloting(p.actualClientId));
             Vector3 away = other.transform.position;
@@ -335,6 +334,7 @@ namespace JetCheatMod.Tests
             }
             finally
             {
+                Plugin.GunsHurtEnemies.Value = Plugin.BulletsBreakTrees.Value = true;
                 Plugin.PlayerShotsToKill.Value = 50;
                 UnityEngine.Object.Destroy(enemy.gameObject);
                 other.Revive();
