@@ -28,6 +28,8 @@ namespace JetCheatMod.Tests
             Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(Folder, "BepInEx", "config", "JetCheat.cfg"),
                 "[Menu]\nOpenKeys = jk\n\n[Jet]\nVolume = 5\n");
+            // One seed, so the bots and the self-test fly the same way on every run.
+            UnityEngine.Random.InitState(1);
             GameBoot.Boot(Folder);
             Chainloader.LoadPlugin(Path.Combine(AppContext.BaseDirectory, "JetCheat.dll"));
             Landed = GameBoot.HostAndLand(300f);
@@ -83,7 +85,12 @@ namespace JetCheatMod.Tests
             foreach (Key key in Enum.GetValues<Key>()) if (key != Key.None) Keyboard.current.Set(key, false);
             Mouse.current.SetButton(0, false);
             Mouse.current.SetButton(1, false);
-            JetFlight.Instance.TestReset();
+            JetFlight flight = JetFlight.Instance;
+            flight.TestControl = flight.TestFire = false;
+            flight.TestTurn = Vector2.zero;
+            flight.TestRoll = 0f;
+            flight.TestThrottle = flight.TestChuteGlide = 0;
+            flight.TestReset();
             if (CheatMenu.IsOpen) Press(Key.J, Key.K);
             Player.Revive();
             Player.TeleportPlayer(Home, false, 0f, false, true);
