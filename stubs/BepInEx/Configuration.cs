@@ -197,7 +197,6 @@ public sealed class ConfigDescription
 public abstract class AcceptableValueBase
 {
     public abstract object Clamp(object value);
-    public abstract bool IsValid(object value);
     public abstract string ToDescriptionString();
 }
 
@@ -227,11 +226,6 @@ public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
             return MaxValue;
         }
         return value;
-    }
-
-    public override bool IsValid(object value)
-    {
-        return MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
     }
 
     public override string ToDescriptionString()

@@ -4,10 +4,7 @@ using System;
 
 namespace BepInEx.Logging;
 
-public interface ILogSource
-{
-    string SourceName { get; }
-}
+public interface ILogSource { }
 
 public class ManualLogSource : ILogSource
 {

@@ -23,7 +23,6 @@ public struct FastBufferWriter : IDisposable
         buffer = new Buffer { Bytes = new byte[Math.Max(0, size)], MaxCapacity = Math.Max(size, maxSize) };
     }
 
-    public int Position => buffer == null ? 0 : buffer.Position;
     public int Length => buffer == null ? 0 : Math.Max(buffer.Length, buffer.Position);
 
     public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0)

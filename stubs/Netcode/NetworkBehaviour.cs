@@ -11,9 +11,7 @@ public class NetworkBehaviour : MonoBehaviour
 
 public enum NetworkDelivery
 {
-    Unreliable,
     UnreliableSequenced,
     Reliable,
-    ReliableSequenced,
-    ReliableFragmentedSequenced
+    ReliableSequenced
 }

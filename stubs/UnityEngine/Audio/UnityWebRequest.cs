@@ -16,7 +16,6 @@ public class UnityWebRequest : IDisposable
         InProgress,
         Success,
         ConnectionError,
-        ProtocolError,
         DataProcessingError
     }
 

@@ -84,8 +84,6 @@ public static class Time
 
     public static float realtimeSinceStartup => (float)unscaled;
 
-    public static int frameCount => Engine.FrameCount;
-
     public static float timeScale
     {
         get => scale;

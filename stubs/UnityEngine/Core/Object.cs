@@ -71,8 +71,6 @@ public partial class Object
 
     public static bool operator !=(Object a, Object b) => !(a == b);
 
-    public static implicit operator bool(Object o) => !(o is null) && !o.IsDestroyed;
-
     public override string ToString() => IsDestroyed ? "null" : name + " (" + GetType().FullName + ")";
 
     public static void Destroy(Object obj) => Destroy(obj, 0f);

@@ -113,12 +113,4 @@ public static class SceneManager
             }
         }
     }
-
-    internal static void MoveGameObjectToScene(GameObject go, Scene scene)
-    {
-        if (scene.IsValid())
-        {
-            go.transform.root.gameObject.sceneHandle = scene.handle;
-        }
-    }
 }

@@ -8,10 +8,8 @@ public enum TextAnchor
     UpperRight,
     MiddleLeft,
     MiddleCenter,
-    MiddleRight,
     LowerLeft,
-    LowerCenter,
-    LowerRight
+    LowerCenter
 }
 
 public enum TextClipping

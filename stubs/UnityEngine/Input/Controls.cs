@@ -24,11 +24,6 @@ public class ButtonControl : AxisControl
         get { return now && !last; }
     }
 
-    public bool wasReleasedThisFrame
-    {
-        get { return !now && last; }
-    }
-
     public override float ReadValue()
     {
         return now ? 1f : 0f;

@@ -66,11 +66,6 @@ public class InputAction
         }
 
         public InputAction action { get; }
-
-        public TValue ReadValue<TValue>()
-        {
-            return action.ReadValue<TValue>();
-        }
     }
 }
 

@@ -58,13 +58,6 @@ public struct Bounds : IEquatable<Bounds>
         Encapsulate(bounds.m_Center + bounds.m_Extents);
     }
 
-    public bool Contains(Vector3 point)
-    {
-        Vector3 lo = min, hi = max;
-        return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y
-            && point.z >= lo.z && point.z <= hi.z;
-    }
-
     public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);
 
     // Squared distance from the point to the box; 0 inside.

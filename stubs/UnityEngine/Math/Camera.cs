@@ -32,11 +32,4 @@ public sealed class Camera : Behaviour
         float py = local.y / (w * tanHalf);
         return new Vector3(0.5f + 0.5f * px, 0.5f + 0.5f * py, local.z);
     }
-
-    // Pixels from the bottom left of the screen; z as in WorldToViewportPoint.
-    public Vector3 WorldToScreenPoint(Vector3 position)
-    {
-        Vector3 v = WorldToViewportPoint(position);
-        return new Vector3(v.x * Screen.width, v.y * Screen.height, v.z);
-    }
 }

@@ -18,8 +18,6 @@ public struct Color32 : IEquatable<Color32>
         this.a = a;
     }
 
-    public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-
     public bool Equals(Color32 other) => r == other.r && g == other.g && b == other.b && a == other.a;
     public override bool Equals(object other) => other is Color32 c && Equals(c);
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);

@@ -109,30 +109,11 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         return m;
     }
 
-    public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new Vector4(
-        m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
-        m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-        m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
-        m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
-
-    // Full projective transform of a point (divides by w).
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        Vector4 r = this * new Vector4(p.x, p.y, p.z, 1f);
-        float w = r.w == 0f ? 1f : 1f / r.w;
-        return new Vector3(r.x * w, r.y * w, r.z * w);
-    }
-
     // Affine transform of a point (the bottom row is taken as 0 0 0 1).
     public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
         m00 * p.x + m01 * p.y + m02 * p.z + m03,
         m10 * p.x + m11 * p.y + m12 * p.z + m13,
         m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-    public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-        m00 * v.x + m01 * v.y + m02 * v.z,
-        m10 * v.x + m11 * v.y + m12 * v.z,
-        m20 * v.x + m21 * v.y + m22 * v.z);
 
     // General inverse by cofactors; a singular matrix gives the zero matrix.
     public Matrix4x4 inverse

@@ -42,9 +42,6 @@ public struct Quaternion : IEquatable<Quaternion>
             (xz - wy) * v.x + (yz + wx) * v.y + (1f - (xx + yy)) * v.z);
     }
 
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 1f - kEpsilon;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
     public static float Angle(Quaternion a, Quaternion b)
@@ -72,10 +69,6 @@ public struct Quaternion : IEquatable<Quaternion>
         }
         return new Quaternion(q.x / mag, q.y / mag, q.z / mag, q.w / mag);
     }
-
-    public Quaternion normalized => Normalize(this);
-
-    public void Normalize() => this = Normalize(this);
 
     public static Quaternion AngleAxis(float angle, Vector3 axis)
     {

@@ -17,27 +17,7 @@ public struct Vector2 : IEquatable<Vector2>
         this.y = y;
     }
 
-    public float this[int index]
-    {
-        get => index switch
-        {
-            0 => x,
-            1 => y,
-            _ => throw new IndexOutOfRangeException("Invalid Vector2 index!"),
-        };
-        set
-        {
-            switch (index)
-            {
-                case 0: x = value; break;
-                case 1: y = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Vector2 index!");
-            }
-        }
-    }
-
     public static Vector2 zero => new Vector2(0f, 0f);
-    public static Vector2 one => new Vector2(1f, 1f);
 
     public float sqrMagnitude => x * x + y * y;
     public float magnitude => MathF.Sqrt(x * x + y * y);
@@ -50,8 +30,6 @@ public struct Vector2 : IEquatable<Vector2>
             return mag > kEpsilon ? this / mag : zero;
         }
     }
-
-    public void Normalize() => this = normalized;
 
     public static Vector2 Lerp(Vector2 a, Vector2 b, float t)
     {
@@ -73,7 +51,6 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
     public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
     public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
     public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
 
     public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < kEpsilon * kEpsilon;

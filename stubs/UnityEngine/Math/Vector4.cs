@@ -19,34 +19,10 @@ public struct Vector4 : IEquatable<Vector4>
         this.w = w;
     }
 
-    public float this[int index]
-    {
-        get => index switch
-        {
-            0 => x,
-            1 => y,
-            2 => z,
-            3 => w,
-            _ => throw new IndexOutOfRangeException("Invalid Vector4 index!"),
-        };
-        set
-        {
-            switch (index)
-            {
-                case 0: x = value; break;
-                case 1: y = value; break;
-                case 2: z = value; break;
-                case 3: w = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Vector4 index!");
-            }
-        }
-    }
-
     public float sqrMagnitude => x * x + y * y + z * z + w * w;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
 
     public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
-    public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
 
     public bool Equals(Vector4 other) => x == other.x && y == other.y && z == other.z && w == other.w;
     public override bool Equals(object other) => other is Vector4 v && Equals(v);

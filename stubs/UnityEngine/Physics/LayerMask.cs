@@ -6,18 +6,6 @@ namespace UnityEngine;
 
 public struct LayerMask
 {
-    int mask;
-
-    public int value
-    {
-        get => mask;
-        set => mask = value;
-    }
-
-    public static implicit operator int(LayerMask layerMask) => layerMask.mask;
-
-    public static implicit operator LayerMask(int value) => new LayerMask { mask = value };
-
     public static int GetMask(params string[] layerNames)
     {
         int result = 0;

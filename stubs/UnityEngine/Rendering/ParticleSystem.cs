@@ -99,23 +99,18 @@ public sealed class ParticleSystem : Component
 public enum ParticleSystemScalingMode
 {
     Hierarchy = 0,
-    Local = 1,
-    Shape = 2
+    Local = 1
 }
 
 public enum ParticleSystemSimulationSpace
 {
     Local = 0,
-    World = 1,
-    Custom = 2
+    World = 1
 }
 
 public enum ParticleSystemStopAction
 {
-    None = 0,
-    Disable = 1,
-    Destroy = 2,
-    Callback = 3
+    None = 0
 }
 
 public enum ParticleSystemStopBehavior

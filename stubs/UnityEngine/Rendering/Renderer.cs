@@ -82,9 +82,5 @@ public class ParticleSystemRenderer : Renderer
 public enum ParticleSystemRenderMode
 {
     Billboard = 0,
-    Stretch = 1,
-    HorizontalBillboard = 2,
-    VerticalBillboard = 3,
-    Mesh = 4,
-    None = 5
+    VerticalBillboard = 3
 }

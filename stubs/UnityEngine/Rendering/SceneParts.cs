@@ -29,9 +29,7 @@ public class Canvas : Behaviour
 
 public enum RenderMode
 {
-    ScreenSpaceOverlay = 0,
-    ScreenSpaceCamera = 1,
-    WorldSpace = 2
+    ScreenSpaceOverlay = 0
 }
 
 public sealed class AssetBundle : Object

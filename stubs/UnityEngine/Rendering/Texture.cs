@@ -38,12 +38,6 @@ public sealed class Texture2D : Texture
 
     public void SetPixel(int x, int y, Color color) => pixels[Index(x, y)] = color;
 
-    public Color GetPixel(int x, int y)
-    {
-        Color32 c = pixels[Index(x, y)];
-        return new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-    }
-
     public void SetPixels32(Color32[] colors)
     {
         if (colors == null || colors.Length < pixels.Length)
@@ -106,7 +100,7 @@ public sealed class Texture2D : Texture
         return stream.ToArray();
     }
 
-    // Coordinates outside the texture repeat or clamp by the wrap mode, as Unity's GetPixel does.
+    // Coordinates outside the texture repeat or clamp by the wrap mode, as in Unity.
     private int Index(int x, int y)
     {
         if (wrapMode == TextureWrapMode.Repeat)
@@ -127,10 +121,7 @@ public class RenderTexture : Texture { }
 
 public enum TextureFormat
 {
-    Alpha8 = 1,
-    RGB24 = 3,
-    RGBA32 = 4,
-    ARGB32 = 5
+    RGBA32 = 4
 }
 
 public enum FilterMode
@@ -143,9 +134,7 @@ public enum FilterMode
 public enum TextureWrapMode
 {
     Repeat = 0,
-    Clamp = 1,
-    Mirror = 2,
-    MirrorOnce = 3
+    Clamp = 1
 }
 
 public static class ScreenCapture
