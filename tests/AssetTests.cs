@@ -154,8 +154,7 @@ namespace JetCheatMod.Tests
                 ("parachute.png", Png(new Color32(200, 100, 0, 255))), ("parachute_normal.png", Png(new Color32(128, 128, 255, 255))));
             Assert.Contains("Parachute model: 5 points, (6.0, 1.0, 6.0)", log);
 
-            Game.Code("123");
-            Assert.True(Engine.RunUntil(() => JetFlight.Flying && !JetFlight.Instance.Launching, 8f));
+            Assert.True(Game.TakeOff(8f));
             JetFlight.Instance.TestEject();
             Assert.True(JetFlight.Parachuting);
             MeshFilter canopy = UnityEngine.Object.FindObjectsOfType<MeshFilter>().Single(f => f.sharedMesh == CustomAssets.ParachuteMesh);

@@ -292,9 +292,8 @@ namespace JetCheatMod.Tests
         // Takes off (123), then flies level and slow from the given point under console control.
         private static JetFlight Fly(Vector3 at)
         {
-            Game.Code("123");
+            Assert.True(Game.TakeOff(10f));
             JetFlight jet = JetFlight.Instance;
-            Assert.True(Engine.RunUntil(() => JetFlight.Flying && !jet.Launching, 10f));
             jet.TestControl = true;
             jet.TestThrottle = -1;
             jet.TestPose(at, Quaternion.identity, 30f);

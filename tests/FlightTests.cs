@@ -381,8 +381,7 @@ namespace JetCheatMod.Tests
         private static void TakeOff(bool cockpit = false)
         {
             Start(cockpit);
-            Game.Code("123");
-            Assert.True(Engine.RunUntil(() => JetFlight.Flying && !Jet.Launching, 5f));
+            Assert.True(Game.TakeOff(5f));
         }
 
         private static void Pose(Vector3 position, Quaternion rotation, float speed)

@@ -73,6 +73,13 @@ namespace JetCheatMod.Tests
             foreach (char digit in digits) Press(digit == '0' ? Key.Digit0 : Key.Digit1 + (digit - '1'));
         }
 
+        /// <summary>Types 123 and runs frames until the take-off is over, for at most the given game time.</summary>
+        internal static bool TakeOff(float seconds)
+        {
+            Code("123");
+            return Engine.RunUntil(() => JetFlight.Flying && !JetFlight.Instance.Launching, seconds);
+        }
+
         /// <summary>Whether the last frame's GUI drew a label or button holding the text.</summary>
         internal static bool Shows(string text)
         {

@@ -265,8 +265,7 @@ namespace JetCheatMod.Tests
         {
             Game.Reset();
             Plugin.Clouds.Value = clouds;
-            Game.Code("123");
-            Assert.True(Engine.RunUntil(() => JetFlight.Flying && !Jet.Launching, 10f));
+            Assert.True(Game.TakeOff(10f));
         }
 
         // The jet this high over its take-off ground, looking that way, slow; the sky follows.
