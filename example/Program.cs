@@ -22,6 +22,7 @@ internal static class Program
 
         GameBoot.Boot(Path.GetFullPath(game));
         Chainloader.LoadPlugin(Path.Combine(AppContext.BaseDirectory, "JetCheat.dll"));
+        GameBoot.Intro();
         // The mod's own test runs drive the game by themselves and end it with Application.Quit.
         if (Array.Exists(args, a => a == "-jetcheat-autotest" || a == "-jetcheat-lookcheck"))
         {

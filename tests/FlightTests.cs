@@ -296,7 +296,7 @@ namespace JetCheatMod.Tests
             Pose(new Vector3(300f, 20f, 300f), Quaternion.identity, 50f);
             Game.Press(Key.R);
             Assert.False(Jet.Landing);
-            Pose(new Vector3(2000f, 20f, 0f), Quaternion.identity, 30f);
+            Pose(new Vector3(60000f, 20f, 0f), Quaternion.identity, 30f);
             Game.Press(Key.R);
             Assert.False(Jet.Landing);
             Assert.True(Game.Shows("NO GROUND BELOW"));

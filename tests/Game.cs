@@ -32,6 +32,7 @@ namespace JetCheatMod.Tests
             UnityEngine.Random.InitState(1);
             GameBoot.Boot(Folder);
             Chainloader.LoadPlugin(Path.Combine(AppContext.BaseDirectory, "JetCheat.dll"));
+            GameBoot.Intro();
             Landed = GameBoot.HostAndLand(300f);
             Home = Player.transform.position;
         }

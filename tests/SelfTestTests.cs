@@ -132,11 +132,15 @@ namespace JetCheatMod.Tests
         {
             string game = NewGame();
             string live = Path.Combine(game, "save", "LCGeneralSaveData");
-            File.WriteAllText(live, "lookSensitivity=7\nplayerHasFinishedSetup=True\n");
-            Assert.Equal(0, Start(game, "", "-jetcheat-lookcheck").exit);
+            // A test run left its own settings and the copy of yours; the next test run plays with yours and copies them aside again.
+            File.WriteAllText(live, "lookSensitivity=3\nplayerHasFinishedSetup=True\n");
+            File.WriteAllText(live + ".jetcheat-backup", "lookSensitivity=7\nplayerHasFinishedSetup=True\n");
+            var (exit, output) = Start(game, "", "-jetcheat-lookcheck");
+            Assert.Equal(0, exit);
+            Assert.Equal(12, Regex.Matches(output, @"Look check \d+: .* sens 7 ").Count);
             Assert.Equal("lookSensitivity=7\nplayerHasFinishedSetup=True\n", File.ReadAllText(live + ".jetcheat-backup"));
             File.WriteAllText(live, "lookSensitivity=3\n");
-            var (exit, output) = Start(game, "quit\n");
+            (exit, output) = Start(game, "quit\n");
             Assert.Equal(0, exit);
             Assert.Contains("Restored your game settings from before the last auto-test.", output);
             Assert.Equal("lookSensitivity=7\nplayerHasFinishedSetup=True\n", File.ReadAllText(live));

@@ -1,6 +1,7 @@
 // Stand-in for starting the game (the game cannot be had here): the start's and the tests' one entry. Boot sets up
-// the game folder and the intro scene; HostAndLand goes through the menu to host (or join) and lands on the current
-// moon, running frames through the Engine.
+// the game folder, Intro (after the plug-ins are loaded, as BepInEx loads them before the game's first scene) the intro
+// scene and the settings; HostAndLand goes through the menu to host (or join) and lands on the current moon, running
+// frames through the Engine.
 using System.IO;
 using BepInEx;
 using UnityEngine;
@@ -20,6 +21,10 @@ public static class GameBoot
         Application.persistentDataPath = save;
         Paths.SetGameRoot(root);
         IngamePlayerSettings.WriteDefaultsIfMissing();
+    }
+
+    public static void Intro()
+    {
         SceneManager.LoadScene("InitSceneLaunchOptions");
         new GameObject("LaunchOptions").AddComponent<PreInitSceneScript>();
         if (IngamePlayerSettings.Instance == null)

@@ -1,7 +1,7 @@
 // Stand-in for the game's scenes and assets (the game cannot be had here): builds the ship scene (the ship at the
 // origin with its floor, spawn points, four player bodies and the round's services), a moon scene per landing (flat
-// ground at y 0, trees on layer 25, a rock, the main entrance, an enemy or two) and, once, the assets (the levels,
-// enemy and item prefabs, a turret, the terminal's font, the explosion) that live outside any scene.
+// ground at y 0 reaching 50 km each way, trees on layer 25, a rock, the main entrance, an enemy or two) and, once, the
+// assets (the levels, enemy and item prefabs, a turret, the terminal's font, the explosion) that live outside any scene.
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -102,7 +102,7 @@ internal static class World
         Scene moon = SceneManager.CreateScene(level.PlanetName);
         SceneManager.SetActiveScene(moon);
         BoxCollider ground = new GameObject("Ground").AddComponent<BoxCollider>();
-        ground.size = new Vector3(3000f, 2f, 3000f);
+        ground.size = new Vector3(100000f, 2f, 100000f);
         ground.center = new Vector3(0f, -1f, 0f);
 
         // Tall narrow trees around the ship, placed by the level's own seed; and one wide rock on the same layer.
