@@ -171,7 +171,7 @@ internal sealed class CloudSea
                 // The slope is centred on 0.5 and scaled by 9, so a difference of about ±0.056
                 // already saturates to 0 or 1.
                 float fold = Mathf.Clamp01(0.5f + slope * 9f);
-                float crest = Mathf.SmoothStep(0.30f, 0.80f, h);
+                float crest = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.30f, 0.80f, h));
                 // Example: h = 0.55 on flat ground gives crest 0.5 and fold 0.5, so 0.375 + 0.225
                 // - 0.10 = 0.5, halfway from shade to white.
                 var color = Color.Lerp(shade, white, Mathf.Clamp01(crest * 0.75f + fold * 0.45f - 0.10f));

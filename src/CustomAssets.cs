@@ -103,6 +103,8 @@ internal sealed class CustomAssets : MonoBehaviour
                     Plugin.Log.LogInfo("Custom jet texture: " + Path.GetFileName(path));
                     break;
                 }
+                // One that fails to decode is freed before the next is tried.
+                UnityEngine.Object.Destroy(texture);
             }
         }
         catch (Exception e)

@@ -1628,12 +1628,14 @@ internal sealed class JetFlight : MonoBehaviour
         tracerMaterial = Gfx.Glow(new Color(1f, 0.85f, 0.3f), 12f);
 
         cam = player.gameplayCamera;
-        // Everything about the camera is saved so LeaveJet can put it back exactly.
-        camLocalPosition = cam.transform.localPosition;
+        // Everything about the camera is saved so LeaveJet can put it back exactly; within a
+        // landing dip, that is where the dip found it.
+        camLocalPosition = dipping ? dipBase : cam.transform.localPosition;
         camLocalRotation = cam.transform.localRotation;
         camFov = cam.fieldOfView;
         camNear = cam.nearClipPlane;
-        camFar = cam.farClipPlane;
+        // The sky of a chute still out has stretched the far plane, so the one saved before it stays.
+        camFar = sky != null ? camFar : cam.farClipPlane;
         camMask = cam.cullingMask;
 
         if (sky != null)
@@ -1867,6 +1869,12 @@ internal sealed class JetFlight : MonoBehaviour
     private void Eject()
     {
         var seat = jet.position + Vector3.up * 3f;
+        // A wreck still falling from the last ejection goes, letting its smoke fade where it is.
+        if (wreck != null)
+        {
+            Effects.LetGo(wreckSmoke);
+            wreck.Destroy();
+        }
         wreck = model;
         // At least 30 forward, so even a slow jet tumbles clear of the parachute.
         wreckVelocity = jet.forward * Mathf.Max(speed, 30f);

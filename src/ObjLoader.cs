@@ -42,7 +42,8 @@ namespace JetCheatMod
             List<string> materialNames = new List<string>();
             Dictionary<string, List<int>> groups = new Dictionary<string, List<int>>();
             // Keyed by the exact "v/vt/vn" text, so a repeated corner reuses one vertex, and a
-            // shared position with a different UV gets its own vertex.
+            // shared position with a different UV gets its own vertex. Text with negative indices
+            // also carries the counts read so far, since those resolve against them.
             Dictionary<string, int> corners = new Dictionary<string, int>();
             List<int> current = null;
             string library = null;
@@ -100,7 +101,8 @@ namespace JetCheatMod
                         for (int i = 1; i < p.Length; i++)
                         {
                             int index;
-                            if (!corners.TryGetValue(p[i], out index))
+                            string key = p[i].IndexOf('-') < 0 ? p[i] : p[i] + "@" + positions.Count + "/" + uvs.Count + "/" + normals.Count;
+                            if (!corners.TryGetValue(key, out index))
                             {
                                 string[] fields = p[i].Split('/');
                                 // Indices resolve against what has been read so far, so negative
@@ -109,7 +111,7 @@ namespace JetCheatMod
                                 outUvs.Add(fields.Length > 1 && fields[1].Length > 0 ? uvs[Index(fields[1], uvs.Count)] : Vector2.zero);
                                 outNormals.Add(fields.Length > 2 && fields[2].Length > 0 ? normals[Index(fields[2], normals.Count)] : Vector3.zero);
                                 index = outPositions.Count - 1;
-                                corners[p[i]] = index;
+                                corners[key] = index;
                             }
                             polygon.Add(index);
                         }

@@ -103,7 +103,8 @@ namespace JetCheatMod
                 GUI.Label(rect, text, style);
                 return;
             }
-            int size = style.fontSize > 0 ? style.fontSize : 14;
+            int given = style.fontSize;
+            int size = given > 0 ? given : 14;
             Matrix4x4 old = GUI.matrix;
             TextClipping clip = style.clipping;
             bool wrap = style.wordWrap;
@@ -119,7 +120,7 @@ namespace JetCheatMod
                 rect.width / px, rect.height / px), text, style);
             // The matrix and the caller's style are restored, because the style is shared.
             GUI.matrix = old;
-            style.fontSize = size;
+            style.fontSize = given;
             style.clipping = clip;
             style.wordWrap = wrap;
         }

@@ -97,8 +97,9 @@ static class Sfx
         {
             float t = i / (float)Rate;
             float n = Noise(random);
-            float bright = (n - snap.Run(n)) * Mathf.Exp(-t * 160) * 1.2f;
-            float fire = snap.Run(n) * Mathf.Exp(-t * 32) * 2.2f;
+            float low = snap.Run(n);
+            float bright = (n - low) * Mathf.Exp(-t * 160) * 1.2f;
+            float fire = low * Mathf.Exp(-t * 32) * 2.2f;
             // The pitch falls from 95 Hz to 45 Hz across the clip.
             float boom = Mathf.Sin(2 * Mathf.PI * Mathf.Lerp(95, 45, t / 0.16f) * t) * Mathf.Exp(-t * 26) * 0.9f;
             float weight = body.Run(n) * Mathf.Exp(-t * 14) * 1.5f;
@@ -169,7 +170,10 @@ sealed class Snapshot : MonoBehaviour
     {
         busy = true;
         var folder = Path.Combine(Plugin.Folder, "screenshots");
-        var name = "shot_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".png";
+        var stamp = "shot_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
+        var name = stamp + ".png";
+        // A second shot within the same second gets a number instead of overwriting the first.
+        for (int n = 2; File.Exists(Path.Combine(folder, name)); n++) name = stamp + "_" + n + ".png";
         try
         {
             Directory.CreateDirectory(folder);

@@ -233,17 +233,19 @@ namespace JetCheatMod.Tests
             Game.Reset();
             // Faces before any usemtl form a nameless part, a material with no faces is dropped, a
             // material named again adds to its first part, a quad is fanned, negative indices count
-            // back, and x is mirrored into Unity's handedness.
+            // back from the latest vertex, also where the same text stood before, and x is mirrored
+            // into Unity's handedness.
             string log = Read(("jet.obj", "v 1 0 0\nv 2 0 0\nv 2 1 0\nv 1 1 0\nvt 0 0\nvt 1 0\nf 1 2 3\nusemtl empty\n"
-                + "usemtl wing\nf 1/1 2/2 3/2 4/1\nusemtl tail\nf -4 -3 -1\nusemtl wing\nf 1/1 3/2 4/1\n"));
-            Assert.Contains("Custom jet model: 10 points, parts: , wing, tail", log);
+                + "usemtl wing\nf 1/1 2/2 3/2 4/1\nusemtl tail\nf -4 -3 -1\nusemtl wing\nf 1/1 3/2 4/1\n"
+                + "v 5 0 0\nv 6 0 0\nv 6 1 0\nusemtl tail\nf -4 -3 -1\n"));
+            Assert.Contains("Custom jet model: 13 points, parts: , wing, tail", log);
             Mesh mesh = CustomAssets.JetMesh;
             Assert.Equal(3, mesh.subMeshCount);
-            Assert.Equal(15, mesh.triangles.Length);
+            Assert.Equal(18, mesh.triangles.Length);
             Assert.Equal(new[] { 0, 2, 1 }, mesh.triangles.Take(3));
             Assert.Equal(new Vector3(-1f, 0f, 0f), mesh.vertices[0]);
             Assert.Equal(new Vector2(1f, 0f), mesh.uv[4]);
-            Assert.Equal(new Vector3(-1.5f, 0.5f, 0f), mesh.bounds.center);
+            Assert.Equal(new Vector3(-3.5f, 0.5f, 0f), mesh.bounds.center);
         }
 
         public void Dispose()

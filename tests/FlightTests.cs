@@ -187,6 +187,35 @@ namespace JetCheatMod.Tests
         }
 
         [Fact]
+        public void NewJetsFromTheChuteAndTheLandingDipGiveTheCameraBackAndEndTheOldWreck()
+        {
+            Start();
+            Camera camera = Game.Player.gameplayCamera;
+            float far = camera.farClipPlane;
+            Vector3 eye = camera.transform.localPosition;
+            // Out over the cloud sea, whose sky stretches the chute's far plane, and in again from the chute.
+            Assert.True(Game.TakeOff(5f));
+            Pose(new Vector3(500f, 700f, 500f), Quaternion.identity, 60f);
+            GameObject first = Jet.JetTransform.gameObject;
+            Jet.TestEject();
+            Engine.Frames(2);
+            Assert.True(JetFlight.Parachuting && camera.farClipPlane > far);
+            Assert.True(Game.TakeOff(5f));
+            // Out again while the first wreck still falls, which ends it.
+            Pose(new Vector3(300f, 40f, 300f), Quaternion.identity, 30f);
+            Jet.TestEject();
+            Engine.Frames(2);
+            Assert.True(first == null);
+            // In again within the landing dip, then out.
+            Assert.True(Game.WaitForLog("Parachute landing at ", 30f));
+            Assert.True(Game.TakeOff(5f));
+            Jet.TestReset();
+            Engine.Wait(1f);
+            Assert.Equal(far, camera.farClipPlane);
+            Assert.Equal(eye, camera.transform.localPosition);
+        }
+
+        [Fact]
         public void LowAndSlowLandsParksAndBoardsAgain()
         {
             TakeOff();

@@ -213,7 +213,7 @@ namespace JetCheatMod.Tests
             Engine.Frame();
             Keyboard.current.Set(Key.LeftCtrl, false);
             Keyboard.current.Set(Key.P, false);
-            Match saved = Regex.Match(Game.Log.Substring(from), @"Screenshot saved: (shot_\d{4}-\d\d-\d\d_\d\d-\d\d-\d\d\.png)");
+            Match saved = Regex.Match(Game.Log.Substring(from), @"Screenshot saved: (shot_\d{4}-\d\d-\d\d_\d\d-\d\d-\d\d(?:_\d+)?\.png)");
             Assert.True(saved.Success);
             string folder = Path.Combine(Plugin.Folder, "screenshots");
             byte[] png = File.ReadAllBytes(Path.Combine(folder, saved.Groups[1].Value));
