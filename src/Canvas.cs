@@ -140,12 +140,12 @@ namespace JetCheatMod
             float dx = x1 - x0, dy = y1 - y0;
             // The squared length is floored so a zero-length segment never divides by zero; it
             // then draws a round dot.
-            float over = Mathf.Max(dx * dx + dy * dy, 0.0001f);
+            float lengthSquared = Mathf.Max(dx * dx + dy * dy, 0.0001f);
             for (int y = minY; y <= maxY; y++)
                 for (int x = minX; x <= maxX; x++)
                 {
                     // t is clamped to the segment, so both ends come out as round caps.
-                    float t = Mathf.Clamp01(((x - x0) * dx + (y - y0) * dy) / over);
+                    float t = Mathf.Clamp01(((x - x0) * dx + (y - y0) * dy) / lengthSquared);
                     float ex = x0 + dx * t - x;
                     float ey = y0 + dy * t - y;
                     float d = Mathf.Sqrt(ex * ex + ey * ey);

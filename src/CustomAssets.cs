@@ -76,8 +76,8 @@ internal sealed class CustomAssets : MonoBehaviour
         if (!File.Exists(file)) return;
         try
         {
-            string mtl;
-            JetMesh = ObjLoader.Load(file, out mtl, out JetParts, out JetMaterials);
+            string textureName;
+            JetMesh = ObjLoader.Load(file, out textureName, out JetParts, out JetMaterials);
             Plugin.Log.LogInfo("Custom jet model: " + JetMesh.vertexCount + " points, parts: " + string.Join(", ", JetParts.ToArray()));
             ReadModelSettings();
             JetNormal = LoadImage("jet_normal.png", true);
@@ -85,7 +85,7 @@ internal sealed class CustomAssets : MonoBehaviour
             // The texture named by the .mtl is tried first, then jet.png, then jet.jpg. The first
             // one that decodes wins.
             var candidates = new List<string>();
-            if (!string.IsNullOrEmpty(mtl)) candidates.Add(Path.Combine(Folder, mtl));
+            if (!string.IsNullOrEmpty(textureName)) candidates.Add(Path.Combine(Folder, textureName));
             candidates.Add(Path.Combine(Folder, "jet.png"));
             candidates.Add(Path.Combine(Folder, "jet.jpg"));
             foreach (var path in candidates)
@@ -154,17 +154,17 @@ internal sealed class CustomAssets : MonoBehaviour
         if (!File.Exists(file)) return;
         try
         {
-            string mtl;
+            string textureName;
             Dictionary<string, ObjLoader.Material> materials;
-            CockpitMesh = ObjLoader.Load(file, out mtl, out CockpitParts, out materials);
+            CockpitMesh = ObjLoader.Load(file, out textureName, out CockpitParts, out materials);
             // Part name i belongs to submesh i; the bound covers counts that differ.
             for (int i = 0; i < CockpitParts.Count && i < CockpitMesh.subMeshCount; i++)
                 if (CockpitParts[i].ToLowerInvariant().Contains("glass"))
                     CockpitMesh.SetTriangles(new int[0], i);   // glass parts are not drawn
             var stick = Path.Combine(Folder, "cockpit_stick.obj");
             var throttle = Path.Combine(Folder, "cockpit_throttle.obj");
-            if (File.Exists(stick)) CockpitStick = ObjLoader.Load(stick, out mtl);
-            if (File.Exists(throttle)) CockpitThrottle = ObjLoader.Load(throttle, out mtl);
+            if (File.Exists(stick)) CockpitStick = ObjLoader.Load(stick, out textureName);
+            if (File.Exists(throttle)) CockpitThrottle = ObjLoader.Load(throttle, out textureName);
             var screens = new Vector3[3][];
             var settings = Path.Combine(Folder, "cockpit.txt");
             if (File.Exists(settings)) foreach (var raw in File.ReadAllLines(settings))
@@ -217,8 +217,8 @@ internal sealed class CustomAssets : MonoBehaviour
         if (!File.Exists(file)) return;
         try
         {
-            string mtl;
-            ParachuteMesh = ObjLoader.Load(file, out mtl);
+            string textureName;
+            ParachuteMesh = ObjLoader.Load(file, out textureName);
             ParachuteTexture = LoadImage("parachute.png", false);
             ParachuteNormal = LoadImage("parachute_normal.png", true);
             Plugin.Log.LogInfo("Parachute model: " + ParachuteMesh.vertexCount + " points, " + ParachuteMesh.bounds.size.ToString("0.0"));

@@ -72,7 +72,7 @@ namespace JetCheatMod
                 RemoteJets.Instance.ShowHit(victim, fraction);
             // Hits on the id that Name labels TARGET, and hits on bots, still tick and fill the
             // bar but are never queued for the network.
-            if (victim == 999999ul || Bot.IsBot(victim)) return;
+            if (victim == RemoteJets.DummyId || Bot.IsBot(victim)) return;
             // When the victim is absent, TryGetValue leaves have at 0, so the first hit stores 1.
             // Further hits on the same victim within one send window add up to a single SendHit
             // carrying the count.
@@ -136,7 +136,7 @@ namespace JetCheatMod
         // a readable name for any participant, bot or human
         private static string Name(ulong client)
         {
-            if (client == 999999ul) return "TARGET";
+            if (client == RemoteJets.DummyId) return "TARGET";
             if (Bot.IsBot(client))
                 return Bot.Labels.TryGetValue(client, out string label) && label != "BOT" ? label : "THE BOT";
 
@@ -168,7 +168,7 @@ namespace JetCheatMod
         {
             long t = Perf.Now;
             OnGUITimed();
-            Perf.Add(5, t);
+            Perf.Add(Perf.DogfightGui, t);
         }
 
         private void OnGUITimed()

@@ -81,13 +81,13 @@ namespace JetCheatMod
                     if (limit.enabled) limit.limitMultiplier *= size;
                     ParticleSystem.NoiseModule noise = part.noise;
                     if (noise.enabled) noise.strengthMultiplier *= size;
-                    ParticleSystemRenderer shape = part.GetComponent<ParticleSystemRenderer>();
-                    if (shape != null)
+                    ParticleSystemRenderer partRenderer = part.GetComponent<ParticleSystemRenderer>();
+                    if (partRenderer != null)
                     {
                         // Zero, so shrunken particles are not held up to a minimum screen size.
-                        shape.minParticleSize = 0f;
-                        if (shape.renderMode == ParticleSystemRenderMode.VerticalBillboard)
-                            shape.renderMode = ParticleSystemRenderMode.Billboard;
+                        partRenderer.minParticleSize = 0f;
+                        if (partRenderer.renderMode == ParticleSystemRenderMode.VerticalBillboard)
+                            partRenderer.renderMode = ParticleSystemRenderMode.Billboard;
                     }
                 }
                 // a little light, and the sounds reach less far, though never
@@ -108,17 +108,17 @@ namespace JetCheatMod
                 // not one per instance.
                 foreach (ParticleSystem part in blast.GetComponentsInChildren<ParticleSystem>(true))
                 {
-                    ParticleSystemRenderer shape = part.GetComponent<ParticleSystemRenderer>();
+                    ParticleSystemRenderer partRenderer = part.GetComponent<ParticleSystemRenderer>();
                     ParticleSystem.MainModule main = part.main;
                     Plugin.Log.LogInfo("Explosion part " + part.name + ": speed " + main.startSpeedMultiplier
                         + ", size " + main.startSizeMultiplier + ", gravity " + main.gravityModifierMultiplier
                         + ", life " + main.startLifetimeMultiplier + ", space " + main.simulationSpace
                         + ", velocity " + part.velocityOverLifetime.enabled + ", force "
-                        + part.forceOverLifetime.enabled + ", render " + (shape != null
-                        ? shape.renderMode + " min " + shape.minParticleSize + " max "
-                        + shape.maxParticleSize + " lengthScale " + shape.lengthScale
-                        + " velScale " + shape.velocityScale + " camVel "
-                        + shape.cameraVelocityScale : "none"));
+                        + part.forceOverLifetime.enabled + ", render " + (partRenderer != null
+                        ? partRenderer.renderMode + " min " + partRenderer.minParticleSize + " max "
+                        + partRenderer.maxParticleSize + " lengthScale " + partRenderer.lengthScale
+                        + " velScale " + partRenderer.velocityScale + " camVel "
+                        + partRenderer.cameraVelocityScale : "none"));
                 }
                 foreach (AudioSource sound in blast.GetComponentsInChildren<AudioSource>(true))
                     Plugin.Log.LogInfo("Explosion sound: volume " + sound.volume + ", max " + sound.maxDistance

@@ -122,7 +122,7 @@ namespace JetCheatMod
         // The paint, its normal map and its mask.
         internal static Material Painted(Texture color, Texture normal, Texture mask)
         {
-            // Base colour and texture come from the two-argument overload, with metallic fixed at
+            // Base colour and texture come from the single-texture overload, with metallic fixed at
             // 0.4 and smoothness at 0.55.
             Material material = Painted(color, 0.4f, 0.55f);
             // A null map, or a shader without the slot, leaves the material with no normal map.

@@ -238,8 +238,8 @@ namespace JetCheatMod
                     instance.transform.SetParent(wrapper, false);
                     // A null name hashes as the empty string. The hash may be negative, hence Abs,
                     // which gives a hue from 0 to 359 over 360.
-                    int hue = (level.PlanetName ?? "").GetHashCode();
-                    Color colour = Color.HSVToRGB((Mathf.Abs(hue % 360)) / 360f, 0.45f, 0.75f);
+                    int hash = (level.PlanetName ?? "").GetHashCode();
+                    Color colour = Color.HSVToRGB((Mathf.Abs(hash % 360)) / 360f, 0.45f, 0.75f);
                     Material material = Gfx.Solid(colour, 0f, 0.3f, 0.15f);
                     moonMaterials.Add(material);
                     instance.GetComponent<Renderer>().sharedMaterial = material;
@@ -350,7 +350,7 @@ namespace JetCheatMod
 
         internal void Update(Vector3 eye, float normalFar)
         {
-            bool underPlanet = eye.y > planetStart;
+            bool abovePlanet = eye.y > planetStart;
             // With cloudBase 500, the weight is 0 at 400, 0.5 at 475 and 1 from 550 up.
             cloudVolume.weight = Mathf.Clamp01((eye.y - (cloudBase - 100f)) / 150f);
             // The weight reaches 1 at SpaceFade above spaceStart, so it is 0.5 at 100 above.
@@ -362,12 +362,12 @@ namespace JetCheatMod
 
             if (sea != null)
             {
-                sea.Update(eye, !underPlanet);
+                sea.Update(eye, !abovePlanet);
             }
 
             // Only go as far as the clouds so long as they are shown, so the
             // normal view at a low moon is left alone.
-            if (underPlanet)
+            if (abovePlanet)
             {
                 // Above the planet height the far plane drops to 350. That puts the moons at 350 *
                 // 0.85 = 297.5.
@@ -393,7 +393,7 @@ namespace JetCheatMod
             bool space = spaceVolume.weight > 0.05f;
             foreach (Moon moon in moons)
             {
-                bool visible = moon.Current ? underPlanet : space;
+                bool visible = moon.Current ? abovePlanet : space;
                 if (moon.Wrapper.gameObject.activeSelf != visible)
                 {
                     moon.Wrapper.gameObject.SetActive(visible);

@@ -26,14 +26,14 @@ internal sealed class JetFlight : MonoBehaviour
     private const float PitchOverStart = 3.3f;
     private const float LaunchEnd = 4.6f;
     private const float SwoopStart = 2.9f;
-    private const float LaunchTime = 1f;
+    private const float ClimbTime = 1f;
     private const float LaunchClimb = -80f;
     private const float LaunchLevel = -14f;
     private const float LaunchRoll = 360f;
-    private const float SwoopTime = 1.25f;
+    private const float LaunchRollTime = 1.25f;
     private const float SmokeStart = 0.78f;
     /// <summary>Five seconds at <see cref="FireRate"/> bullets a second.</summary>
-    internal static readonly int Magazine = Mathf.RoundToInt(70);
+    internal const int Magazine = 70;
     /// <summary>How fast the guns fire.</summary>
     internal const float GunRate = 14f;
     /// <summary>How fast they fly, so the menu can show how far they reach.</summary>
@@ -41,7 +41,7 @@ internal sealed class JetFlight : MonoBehaviour
     // Trees sit on this layer; nothing lands or stands on it.
     private const int TreeLayer = 25;
     // A belt of 70 rounds: about five seconds, then the gun is dead until it is reloaded.
-    private const float ReloadSeconds = 70f / 14f;
+    private const float ReloadSeconds = Magazine / FireRate;
     // Once the trigger has been let go this long, the belt refills at the reload rate.
     private const float TopUpDelay = 0.6f;
     private const float LandAltitude = 30f;     // Lands from this height...
@@ -107,7 +107,7 @@ internal sealed class JetFlight : MonoBehaviour
     private float camNear;
     private float camFar = 400f;
     private int camMask = -1;
-    private readonly List<Renderer> hiddenVisor = new();
+    private readonly List<Renderer> hiddenBody = new();
     private Vector3 viewPosition;
     private Quaternion viewRotation;
     private Vector3 chasePosition;
@@ -401,7 +401,7 @@ internal sealed class JetFlight : MonoBehaviour
     {
         if (Dogfight.Instance != null)
         {
-            Dogfight.Instance.OnHit(999999ul, hits);
+            Dogfight.Instance.OnHit(RemoteJets.DummyId, hits);
         }
     }
 
@@ -689,22 +689,22 @@ internal sealed class JetFlight : MonoBehaviour
         {
             // Seconds since the engine spool ended, so every stage after it is timed from
             // lift-off.
-            var form = t - SpoolEnd;
+            var sinceLiftOff = t - SpoolEnd;
             // Nose up hard, then over towards level flight, rolling once on the way.
-            var hold = Smoother(form / LaunchTime);
+            var climb = Smoother(sinceLiftOff / ClimbTime);
             // The pitch-over starts at 3.3 seconds and takes SpoolEnd (1.3) seconds, so it reaches
             // level at 4.6, exactly LaunchEnd.
-            var rung = Smoother((t - PitchOverStart) / SpoolEnd);
-            nose = Mathf.Lerp(Mathf.Lerp(-8f, LaunchClimb, hold), LaunchLevel, rung);
-            roll = LaunchRoll * Smoother((form - 0.55f) / SwoopTime);
+            var pitchOver = Smoother((t - PitchOverStart) / SpoolEnd);
+            nose = Mathf.Lerp(Mathf.Lerp(-8f, LaunchClimb, climb), LaunchLevel, pitchOver);
+            roll = LaunchRoll * Smoother((sinceLiftOff - 0.55f) / LaunchRollTime);
 
             // From 3 to 78 over 2.4 seconds after lift-off. The end of the launch then keeps at
             // least 65.
-            speed = Mathf.Lerp(3f, 78f, Smoother(form / 2.4f));
+            speed = Mathf.Lerp(3f, 78f, Smoother(sinceLiftOff / 2.4f));
             boosting = true;
             // A kick of shake that fades over the first 0.35 seconds after lift-off.
-            var thrust = form < 0.35f ? 1f - form / 0.35f : 0f;
-            shake = Mathf.Max(shake, 0.25f + thrust * 0.9f - rung * 0.25f);
+            var thrust = sinceLiftOff < 0.35f ? 1f - sinceLiftOff / 0.35f : 0f;
+            shake = Mathf.Max(shake, 0.25f + thrust * 0.9f - pitchOver * 0.25f);
 
             if (!liftedOff)
             {
@@ -830,11 +830,11 @@ internal sealed class JetFlight : MonoBehaviour
             // How far the mouse moved this frame, as a turn rate, capped.
             var mouseDelta = mouse.delta.ReadValue();
             var rate = Plugin.MouseSensitivity.Value;
-            var newMouse = Plugin.InvertMouse.Value ? mouseDelta.y : -mouseDelta.y;
+            var vertical = Plugin.InvertMouse.Value ? mouseDelta.y : -mouseDelta.y;
             // Divided by dt so a mouse movement gives a turn rate in degrees a second, whatever
             // the frame rate. For example 5 pixels at sensitivity 0.1 over 1/60 s is 30 degrees a
             // second, and anything past 200 is capped.
-            turn = new Vector2(mouseDelta.x * rate, newMouse * rate) / dt;
+            turn = new Vector2(mouseDelta.x * rate, vertical * rate) / dt;
             turn = Vector2.ClampMagnitude(turn, TurnRateLimit);
         }
         // Eased in and out, so the jet banks into a slight arc instead of
@@ -1462,9 +1462,9 @@ internal sealed class JetFlight : MonoBehaviour
     {
         if (!flying || cam == null) { return "view scan: not flying"; }
         var text = new StringBuilder("view scan:");
-        foreach (var everything in Camera.allCameras)
+        foreach (var camera in Camera.allCameras)
         {
-            text.Append($"\n    camera {Path(everything.transform)} depth {everything.depth} mask {everything.cullingMask}{(everything.targetTexture != null ? " -> texture" : " -> SCREEN")}");
+            text.Append($"\n    camera {Path(camera.transform)} depth {camera.depth} mask {camera.cullingMask}{(camera.targetTexture != null ? " -> texture" : " -> SCREEN")}");
         }
 
         var spot = cam.transform.position;
@@ -1662,7 +1662,7 @@ internal sealed class JetFlight : MonoBehaviour
 
         // The helmet visor and the whole body, so none of it shows in front of the camera.
         // All of it is switched back on when leaving the jet.
-        hiddenVisor.Clear();
+        hiddenBody.Clear();
         if (player.localVisor != null)
         {
             foreach (var part in player.localVisor.GetComponentsInChildren<Renderer>(true))
@@ -1672,17 +1672,17 @@ internal sealed class JetFlight : MonoBehaviour
                 if (part.enabled)
                 {
                     part.enabled = false;
-                    hiddenVisor.Add(part);
+                    hiddenBody.Add(part);
                 }
             }
         }
 
         foreach (var part in player.GetComponentsInChildren<Renderer>(true))
         {
-            if (part.enabled && !hiddenVisor.Contains(part))
+            if (part.enabled && !hiddenBody.Contains(part))
             {
                 part.enabled = false;
-                hiddenVisor.Add(part);
+                hiddenBody.Add(part);
             }
         }
 
@@ -1755,8 +1755,8 @@ internal sealed class JetFlight : MonoBehaviour
         }
         else
         {
-            var sky = spot + Vector3.up * 300f;
-            launchFrom = Physics.Raycast(sky, Vector3.down, out var ceiling, 600f, environmentMask, QueryTriggerInteraction.Ignore)
+            var overhead = spot + Vector3.up * 300f;
+            launchFrom = Physics.Raycast(overhead, Vector3.down, out var ceiling, 600f, environmentMask, QueryTriggerInteraction.Ignore)
                 ? ceiling.point + Vector3.up * 20f
                 : spot + Vector3.up * 40f;
         }
@@ -1824,14 +1824,14 @@ internal sealed class JetFlight : MonoBehaviour
             HUDManager.Instance.HideHUD(false);
         }
         hidHud = false;
-        foreach (var visor in hiddenVisor)
+        foreach (var part in hiddenBody)
         {
-            if (visor != null)
+            if (part != null)
             {
-                visor.enabled = true;
+                part.enabled = true;
             }
         }
-        hiddenVisor.Clear();
+        hiddenBody.Clear();
         ShowWeather();
         ShowItem(null);
 
@@ -1901,13 +1901,13 @@ internal sealed class JetFlight : MonoBehaviour
     private void Crash(Vector3 point)
     {
         // 18 up and 4 back from the impact, to clear the explosion.
-        var shell = point + Vector3.up * 18f - jet.forward * 4f;
+        var seat = point + Vector3.up * 18f - jet.forward * 4f;
         model.Destroy();
         model = null;
         jet = null;
 
         LeaveJet();
-        StartChute(shell);
+        StartChute(seat);
 
         Effects.Instance.BigExplosion(point);
         Plugin.Log.LogInfo("Jet crashed.");
@@ -1995,30 +1995,30 @@ internal sealed class JetFlight : MonoBehaviour
 
         var keyboard = Application.isFocused && !CheatMenu.IsOpen ? Keyboard.current : null;
         var reachingForward = TestChuteGlide > 0 || (TestChuteGlide == 0 && keyboard?.wKey.isPressed == true);
-        var diving = TestChuteGlide < 0 || (TestChuteGlide == 0 && keyboard?.sKey.isPressed == true);
-        var offered = keyboard == null ? 0f : (keyboard.dKey.isPressed ? 1f : 0f) - (keyboard.aKey.isPressed ? 1f : 0f);
+        var braking = TestChuteGlide < 0 || (TestChuteGlide == 0 && keyboard?.sKey.isPressed == true);
+        var steer = keyboard == null ? 0f : (keyboard.dKey.isPressed ? 1f : 0f) - (keyboard.aKey.isPressed ? 1f : 0f);
 
-        var fallSpeed = reachingForward ? 14f : diving ? 4f : 10f;
-        var sinkRate = reachingForward ? 8.5f : diving ? 3.2f : 5f;
+        var glideSpeed = reachingForward ? 14f : braking ? 4f : 10f;
+        var sinkRate = reachingForward ? 8.5f : braking ? 3.2f : 5f;
 
         // Thin air above 80 metres: at 400 metres and up, the neutral glide is 14 forward and 25
         // down instead of 10 and 5.
         var thin = Mathf.Clamp01((chuteAltitude - 80f) / 320f);
-        fallSpeed += thin * 4f;
+        glideSpeed += thin * 4f;
         sinkRate += thin * 20f;
 
         // Near the ground, after the first 1.5 seconds, speed is capped to 5 forward and 2.2 down
         // so touchdown is soft.
         if (chuteAltitude < 5f && chuteAge > 1.5f)
         {
-            fallSpeed = Mathf.Min(fallSpeed, 5f);
+            glideSpeed = Mathf.Min(glideSpeed, 5f);
             sinkRate = Mathf.Min(sinkRate, 2.2f);
         }
 
-        chuteHeading += offered * 50f * opening * dt;
+        chuteHeading += steer * 50f * opening * dt;
 
         var forward = Quaternion.Euler(0f, chuteHeading, 0f) * Vector3.forward;
-        var glideVelocity = forward * fallSpeed + Vector3.down * sinkRate;
+        var glideVelocity = forward * glideSpeed + Vector3.down * sinkRate;
 
         // Eases in when the canopy opens rather than snapping to the glide speed.
         var previous = chuteVelocity;
@@ -2039,11 +2039,11 @@ internal sealed class JetFlight : MonoBehaviour
 
         // The swing follows the change in velocity: speeding up along the heading tips the canopy
         // back, and A or D bank it sideways, scaled by how far it has opened.
-        var rotation = (chuteVelocity - previous) / dt;
-        var target2 = new Vector2(Vector3.Dot(rotation, forward) * -1.8f, offered * 14f * opening);
+        var acceleration = (chuteVelocity - previous) / dt;
+        var swingTarget = new Vector2(Vector3.Dot(acceleration, forward) * -1.8f, steer * 14f * opening);
         // A damped spring: it pulls towards the target, springs back by 9 times the angle and
         // damps by 2.2 times the swing speed, and the angle is clamped to 35 degrees.
-        chuteSwingSpeed += (target2 - chuteSwing * 9f - chuteSwingSpeed * 2.2f) * dt;
+        chuteSwingSpeed += (swingTarget - chuteSwing * 9f - chuteSwingSpeed * 2.2f) * dt;
         chuteSwing += chuteSwingSpeed * dt * 6f;
         chuteSwing = Vector2.ClampMagnitude(chuteSwing, 35f);
 
@@ -2541,9 +2541,9 @@ internal sealed class JetFlight : MonoBehaviour
                 continue;
             }
             part.enabled = false;
-            if (!hiddenVisor.Contains(part))
+            if (!hiddenBody.Contains(part))
             {
-                hiddenVisor.Add(part);
+                hiddenBody.Add(part);
             }
         }
     }
@@ -2685,11 +2685,11 @@ internal sealed class JetFlight : MonoBehaviour
         // The visor layer is dropped from the mask, and the hidden renderers are forced off again
         // each frame in case anything turned them on.
         cam.cullingMask = visorLayer >= 0 ? camMask & ~(1 << visorLayer) : camMask;
-        for (var i = 0; i < hiddenVisor.Count; i++)
+        for (var i = 0; i < hiddenBody.Count; i++)
         {
-            if (hiddenVisor[i] != null && hiddenVisor[i].enabled)
+            if (hiddenBody[i] != null && hiddenBody[i].enabled)
             {
-                hiddenVisor[i].enabled = false;
+                hiddenBody[i].enabled = false;
             }
         }
 
@@ -2933,23 +2933,23 @@ internal sealed class JetFlight : MonoBehaviour
         GUI.DrawTexture(new Rect(x - 2f * scale, y - 2f * scale, 4f * scale, 4f * scale), Gfx.White);
 
         // The moon under the crosshair, and whether it can be jumped to.
-        var lit = sky != null ? sky.MoonAt(viewPosition, (aimPoint - viewPosition).normalized) : null;
-        if (lit != null)
+        var moon = sky != null ? sky.MoonAt(viewPosition, (aimPoint - viewPosition).normalized) : null;
+        if (moon != null)
         {
             GUI.color = new Color(0.4f, 1f, 0.5f, 0.95f);
-            var text = Style();
-            text.alignment = TextAnchor.LowerLeft;
+            var style = Style();
+            style.alignment = TextAnchor.LowerLeft;
             var level = sky.LevelAt(viewPosition, (aimPoint - viewPosition).normalized);
-            var state = level == null ? "" : MoonCompat.Locked(level) ? "   LOCKED" : Jump.Blocked(level) == null ? "   [R] JUMP" : Net.IsHost ? "" : "   (HOST CAN JUMP)";
-            Pixel.Label(new Rect(x + 20f * scale, y - 64f * scale, 900f * scale, 44f * scale), lit.ToUpperInvariant() + state, text);
+            var status = level == null ? "" : MoonCompat.Locked(level) ? "   LOCKED" : Jump.Blocked(level) == null ? "   [R] JUMP" : Net.IsHost ? "" : "   (HOST CAN JUMP)";
+            Pixel.Label(new Rect(x + 20f * scale, y - 64f * scale, 900f * scale, 44f * scale), moon.ToUpperInvariant() + status, style);
         }
         GUI.color = keep;
     }
 
     private void ThirdPersonText()
     {
-        var text = Style();
-        text.alignment = TextAnchor.LowerLeft;
+        var style = Style();
+        style.alignment = TextAnchor.LowerLeft;
         var line = $"SPD {(int)speed}   ALT {(int)state.Altitude}{(state.PullUp && (int)(Time.time * 4f) % 2 == 0 ? "   PULL UP" : "")}";
         Pixel.Label(new Rect(24f, Screen.height - 60f, Screen.width, 40f), line, Style());
     }

@@ -71,8 +71,8 @@ namespace JetCheatMod
                     float u = upper ? 1f - k / (n / 2f) : (k - n / 2f) / (n / 2f);
                     // Cosine spacing packs points toward both edges, where curvature is highest.
                     float cosine = 0.5f - 0.5f * Mathf.Cos(u * Mathf.PI);
-                    float camber = Airfoil(cosine, thickness) * chord;
-                    ring[k] = new Vector3(x, upper ? camber : -camber, z - cosine * chord);
+                    float halfThickness = Airfoil(cosine, thickness) * chord;
+                    ring[k] = new Vector3(x, upper ? halfThickness : -halfThickness, z - cosine * chord);
                 }
                 rings.Add(ring);
                 span01[i] = t;

@@ -80,15 +80,15 @@ namespace JetCheatMod
                 Vector3 rim = ring * new Vector3(0f, -1.3f, 2.75f);
                 // In dome space the harness point is straight below by the dome's own offset, so
                 // every line ends at the root origin.
-                Vector3 peak = new Vector3(0f, -(Height - Harness), 0f);
+                Vector3 harnessPoint = new Vector3(0f, -(Height - Harness), 0f);
                 Transform suspension = Shape(dome, PrimitiveType.Cube, dark).transform;
-                // The cube's z axis is aimed from rim to peak and stretched to their distance, so
+                // The cube's z axis is aimed from rim to harnessPoint and stretched to their distance, so
                 // each line spans exactly rim to harness. The rim is always 2.75 off the axis, so
                 // the look direction is never vertical.
-                suspension.localPosition = (rim + peak) / 2f;
-                suspension.localRotation = Quaternion.LookRotation(peak - rim);
+                suspension.localPosition = (rim + harnessPoint) / 2f;
+                suspension.localRotation = Quaternion.LookRotation(harnessPoint - rim);
                 suspension.localScale = new Vector3(0.02f, 0.02f,
-                    Vector3.Distance(rim, peak));
+                    Vector3.Distance(rim, harnessPoint));
             }
             Transform crown = Shape(dome, PrimitiveType.Sphere, white).transform;
             crown.localPosition = new Vector3(0f, 0.05f, 0f);

@@ -132,7 +132,7 @@ namespace JetCheatMod
             GUIStyle textOnly;
             // The copy is keyed by the style object, and its font size is refreshed each call
             // since the source may have changed.
-            if (!textOnly_cache.TryGetValue(style, out textOnly))
+            if (!textOnlyCache.TryGetValue(style, out textOnly))
             {
                 // no backgrounds: only the letters are drawn over the button.
                 textOnly = new GUIStyle(style);
@@ -141,7 +141,7 @@ namespace JetCheatMod
                 textOnly.active.background = null;
                 textOnly.focused.background = null;
                 textOnly.border = new RectOffset(0, 0, 0, 0);
-                textOnly_cache[style] = textOnly;
+                textOnlyCache[style] = textOnly;
             }
             textOnly.fontSize = style.fontSize;
             bool hover = rect.Contains(Event.current.mousePosition);
@@ -152,7 +152,7 @@ namespace JetCheatMod
             return clicked;
         }
 
-        private static readonly Dictionary<GUIStyle, GUIStyle> textOnly_cache =
+        private static readonly Dictionary<GUIStyle, GUIStyle> textOnlyCache =
             new Dictionary<GUIStyle, GUIStyle>();
     }
 }

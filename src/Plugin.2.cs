@@ -126,7 +126,7 @@ static class Sfx
         }
         // Starting above zero keeps an all-silent buffer from dividing by zero.
         float limit = 0.0001f;
-        foreach (var v in data) { float a = v; limit = Mathf.Max(limit, Mathf.Abs(a)); }
+        foreach (var v in data) limit = Mathf.Max(limit, Mathf.Abs(v));
         // Scales so the loudest sample lands exactly on peak.
         for (int i = 0; i < data.Length; i++) data[i] = data[i] / limit * peak;
         var clip = AudioClip.Create(name, data.Length, 1, Rate, false);
@@ -254,7 +254,7 @@ static class Trees
         // A tree with several colliders is handled once.
         var seen = new HashSet<GameObject>();
 
-        PumaAI puma = null; bool hasPuma = false;
+        PumaAI puma = null; bool pumaLookedUp = false;
         for (int i = 0; i < count; i++)
         {
             var collider = found[i];
@@ -265,7 +265,7 @@ static class Trees
             // Taken before Destroy so the effect can still be placed where the tree stood.
             var at = tree.transform.position;
             // Looked up at most once per call, and only after a real tree is found.
-            if (!hasPuma) { puma = Object.FindObjectOfType<PumaAI>(); hasPuma = true; }
+            if (!pumaLookedUp) { puma = Object.FindObjectOfType<PumaAI>(); pumaLookedUp = true; }
             if (puma != null)
             {
                 // A failure here must not stop the tree from being destroyed.

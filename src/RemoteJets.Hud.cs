@@ -10,7 +10,7 @@ namespace JetCheatMod
         {
             long t = Perf.Now;
             OnGUITimed();
-            Perf.Add(3, t);
+            Perf.Add(Perf.RemoteGui, t);
         }
 
         private void OnGUITimed()
@@ -101,7 +101,7 @@ namespace JetCheatMod
 
                 // Example: at 900 m the shot takes 1.5 s, so a jet at 100 m/s is marked 150 m
                 // ahead.
-                float tof = Vector3.Distance(eye.transform.position, at) / 600f;
+                float tof = Vector3.Distance(eye.transform.position, at) / JetFlight.GunSpeed;
                 Vector3 ahead = eye.WorldToViewportPoint(at + remote.Velocity * tof);
                 if (ahead.z <= 0f) continue;
 

@@ -104,7 +104,7 @@ namespace JetCheatMod
         {
             long t = Perf.Now;
             UpdateTimed();
-            Perf.Add(2, t);
+            Perf.Add(Perf.Remote, t);
         }
 
         private void UpdateTimed()
@@ -174,9 +174,9 @@ namespace JetCheatMod
                 }
 
                 // The flames flicker, and burn longer under boost.
-                float boost = (remote.Boost ? 2.2f : 1.3f)
+                float flameLength = (remote.Boost ? 2.2f : 1.3f)
                     * (1f + Mathf.Sin(Time.unscaledTime * 47f) * 0.08f);
-                remote.Model.SetFlames(!remote.Parked, boost, remote.Boost ? 1.1f : 0.9f);
+                remote.Model.SetFlames(!remote.Parked, flameLength, remote.Boost ? 1.1f : 0.9f);
 
                 // The muzzles flash in turn while the gun is firing; a driven jet flashes
                 // for each shot it was told of.
@@ -197,12 +197,12 @@ namespace JetCheatMod
                     // the next burst starts with a shot.
                     while (remote.FireTimer <= 0f)
                     {
-                        remote.FireTimer += 1f / 14f;
+                        remote.FireTimer += 1f / JetFlight.GunRate;
 
                         Transform muzzle = remote.Model.Muzzles[remote.NextGun % remote.Model.Muzzles.Length];
                         remote.NextGun++;
                         // 600 m/s along the nose, plus the jet's own velocity.
-                        ShootTracer(muzzle.position, root.forward * 600f + remote.Velocity);
+                        ShootTracer(muzzle.position, root.forward * JetFlight.GunSpeed + remote.Velocity);
                     }
                 }
                 else remote.FireTimer = 0f;

@@ -815,7 +815,7 @@ namespace JetCheatMod
         {
             JetFlight jet = JetFlight.Instance;
             // Searches layer 25 and includes triggers, then keeps only what Trees.IsTree accepts.
-            Collider[] near = Physics.OverlapSphere(around, 600f, 1 << 25, QueryTriggerInteraction.Collide);
+            Collider[] near = Physics.OverlapSphere(around, 600f, 1 << Trees.Layer, QueryTriggerInteraction.Collide);
             List<Collider> trees = new List<Collider>();
             foreach (Collider candidate in near)
             {
@@ -877,10 +877,10 @@ namespace JetCheatMod
             {
                 return null;
             }
-            bool blocked, hidden;
+            bool hidden, locked;
             string[] preferred = { "Vow", "March", "Adamance" };
             // Preferred names are tried in list order and matched as substrings. The fallback
-            // takes the first other moon with planetHasTime. Blocked or hidden moons are never
+            // takes the first other moon with planetHasTime. Locked or hidden moons are never
             // chosen.
             foreach (string name in preferred)
             {
@@ -888,8 +888,8 @@ namespace JetCheatMod
                 {
                     if (level != null && level != round.currentLevel && level.PlanetName != null && level.PlanetName.Contains(name))
                     {
-                        MoonCompat.State(level, out blocked, out hidden);
-                        if (!blocked && !hidden)
+                        MoonCompat.State(level, out hidden, out locked);
+                        if (!hidden && !locked)
                         {
                             return level;
                         }
@@ -900,8 +900,8 @@ namespace JetCheatMod
             {
                 if (level != null && level != round.currentLevel && level.planetHasTime)
                 {
-                    MoonCompat.State(level, out blocked, out hidden);
-                    if (!blocked && !hidden)
+                    MoonCompat.State(level, out hidden, out locked);
+                    if (!hidden && !locked)
                     {
                         return level;
                     }

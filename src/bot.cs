@@ -41,7 +41,7 @@ internal sealed class Bot : MonoBehaviour
     }
 
     // bot ids sit in a fixed range above every possible player id
-    internal static bool IsBot(ulong id) => id >= 999980 && id < 999980 + MaxBots;
+    internal static bool IsBot(ulong id) => id >= RemoteJets.BotId && id < RemoteJets.BotId + MaxBots;
 
     void Awake() => Instance = this;
 
@@ -99,7 +99,7 @@ internal sealed class Bot : MonoBehaviour
         {
             var pilot = new Pilot
             {
-                Id = 999980UL + (ulong)i,
+                Id = RemoteJets.BotId + (ulong)i,
                 Label = count == 1 ? "BOT" : "BOT " + (i + 1),
             };
             Labels[pilot.Id] = pilot.Label;
@@ -218,7 +218,7 @@ internal sealed class Bot : MonoBehaviour
         lastTargetPosition = target;
         hadTarget = true;
 
-        var air = !me.isPlayerDead && !me.isInsideFactory;
+        var hunting = !me.isPlayerDead && !me.isInsideFactory;
         shootersThisFrame = 0;
 
         // a squadron alternates between firing and holding fire
@@ -239,7 +239,7 @@ internal sealed class Bot : MonoBehaviour
                 Plugin.Log.LogInfo(pilot.Label + " destroyed.");
                 continue;
             }
-            Fly(pilot, target, air, dt);
+            Fly(pilot, target, hunting, dt);
         }
 
         // The list is cleared here, so the next frame returns early and this message appears once.
@@ -401,8 +401,7 @@ internal sealed class Bot : MonoBehaviour
     void Fire(Pilot p, Vector3 lead)
     {
         var guns = RemoteJets.Instance;
-        var pilotId = p.Id;
-        var muzzle = guns.MuzzleOf(pilotId, p.NextGun++);
+        var muzzle = guns.MuzzleOf(p.Id, p.NextGun++);
         var origin = muzzle != null ? muzzle.position : p.Position + p.Forward * 6f;
 
         // aim stays within the cone ahead; the spread widens with every extra live pilot
@@ -544,7 +543,7 @@ internal sealed class Bot : MonoBehaviour
             if ((jet.position - from).sqrMagnitude > (length + 12f) * (length + 12f)) return false;
             if (!RemoteJets.RayBox(jet.InverseTransformPoint(from),
                                    jet.InverseTransformDirection(direction),
-                                   RemoteJets.HitHalfSize, out var unit) || unit > length) return false;
+                                   RemoteJets.HitHalfSize, out var enter) || enter > length) return false;
             hitsOnYou++;
             // damage per bolt scales with the configured hits to shoot you down
             var volley = Mathf.Max(1, Plugin.BotHitsToShootYouDown.Value) * (squadSize > 1 ? 1.5f : 1f);
