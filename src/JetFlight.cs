@@ -581,7 +581,7 @@ internal sealed class JetFlight : MonoBehaviour
             firing = false;
             boosting = true;
             KeepPlayerInShip();
-            Effects_(Time.unscaledDeltaTime);
+            UpdateEffects(Time.unscaledDeltaTime);
             return;
         }
 
@@ -615,9 +615,9 @@ internal sealed class JetFlight : MonoBehaviour
             {
                 return;
             }
-            Effects_(dt);
+            UpdateEffects(dt);
             KeepPlayerInJet();
-            Instruments(dt);
+            UpdateInstruments(dt);
             return;
         }
 
@@ -648,9 +648,9 @@ internal sealed class JetFlight : MonoBehaviour
 
         Guns(dt);
         UpdateBullets(dt);
-        Effects_(dt);
+        UpdateEffects(dt);
         KeepPlayerInJet();
-        Instruments(dt);
+        UpdateInstruments(dt);
         shake = Mathf.Max(0f, shake - dt * 2f);
     }
 
@@ -2424,7 +2424,7 @@ internal sealed class JetFlight : MonoBehaviour
 
     // ------------------------------------------------------------------ engine and body
 
-    private void Effects_(float dt)
+    private void UpdateEffects(float dt)
     {
         if (!firing)
         {
@@ -2712,7 +2712,7 @@ internal sealed class JetFlight : MonoBehaviour
         cam.farClipPlane = warping ? 350f : sky != null ? sky.FarClip(far) : far;
     }
 
-    private void Instruments(float dt)
+    private void UpdateInstruments(float dt)
     {
         var up = jet.up;
         var right = jet.right;
